@@ -765,7 +765,7 @@ namespace OpenDentalPoyntPlugin
 
         private void setupPoyntConnection()
         {
-            MoolahPaymentBridgeIPConnectionForm connectionForm = new MoolahPaymentBridgeIPConnectionForm();
+            MoolahPaymentBridgeConnectionForm connectionForm = new MoolahPaymentBridgeConnectionForm();
             connectionForm.SetDesktopLocation(Cursor.Position.X, Cursor.Position.Y);
             connectionForm.ShowDialog();
             if (connectionForm.DialogResult == DialogResult.OK)
