@@ -142,7 +142,8 @@ namespace OpenDentalPoyntPlugin
                 servers.Add(server);
             }
 
-            this.foundServers(servers);
+            // The scan ends off the UI thread, so the list is filled on the form's own thread.
+            this.BeginInvoke(new Action(() => this.foundServers(servers)));
         }
 
         private bool isValidIp(string ipCandidate)
