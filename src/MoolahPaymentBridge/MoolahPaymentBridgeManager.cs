@@ -129,13 +129,22 @@ namespace MoolahPaymentBridge
 
         public async Task<bool> deletePayment(MoolahPaymentBridgeServer server, string reference_id)
         {
-            bool success = false;
+            global::OpenDentalPoyntPlugin.MoolahPaymentBridge.objects.MoolahPayment payment = new MoolahPayment();
+            payment.reference_id = reference_id;
+
+            var jsonPayment = JsonConvert.SerializeObject(payment);
+
+            var response = await ApiSendRequest<PaymentBridgeResponse>(GetBaseUrl(server) + URL_DELETE_PAYMENT, jsonPayment, HttpMethod.POST);
+
+            bool success = response != null && "SUCCESS".Equals(response.statusCode);
             return success;
         }
 
         public async Task<bool> deleteAllPayments(MoolahPaymentBridgeServer server)
         {
-            bool success = false;
+            var response = await ApiSendRequest<PaymentBridgeResponse>(GetBaseUrl(server) + URL_DELETE_ALL_PAYMENTS, "", HttpMethod.POST);
+
+            bool success = response != null && "SUCCESS".Equals(response.statusCode);
             return success;
         }
 
