@@ -89,9 +89,9 @@ namespace OpenDentalPoyntPlugin.Tests
         }
 
         [Fact]
-        public void PayOnABusyTerminalShowsItsMessage()
+        public async Task PayOnABusyTerminalShowsItsMessage()
         {
-            Assert.Equal("SUCCESS", new MoolahPaymentBridgeManager().StartPayment(server, 500, "other").Result.statusCode);
+            Assert.Equal("SUCCESS", (await new MoolahPaymentBridgeManager().StartPayment(server, 500, "other")).statusCode);
             Ui.Run(() =>
             {
                 StartPayment(out Plugin plugin);
