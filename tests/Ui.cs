@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -49,7 +50,7 @@ namespace OpenDentalPoyntPlugin.Tests
                     {
                         Messages.Clear();
                         Answer = DialogResult.OK;
-                        ODMessageBox.Answer = text => { lock (Messages) Messages.Add(text); return Answer; };
+                        ODMessageBox.Answer = text => { Messages.Add(text); return Answer; };
                         ResetSettings();
                         body();
                     }
@@ -59,7 +60,7 @@ namespace OpenDentalPoyntPlugin.Tests
                     }
                     finally
                     {
-                        foreach (Form form in ToList(Application.OpenForms))
+                        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                         {
                             form.Close();
                             form.Dispose();
@@ -74,16 +75,6 @@ namespace OpenDentalPoyntPlugin.Tests
             {
                 throw new Exception(failure.Message, failure);
             }
-        }
-
-        private static List<Form> ToList(FormCollection forms)
-        {
-            List<Form> list = new List<Form>();
-            foreach (Form form in forms)
-            {
-                list.Add(form);
-            }
-            return list;
         }
 
         /// <summary>Pumps messages until the condition holds; false when the time ran out.</summary>
@@ -105,11 +96,6 @@ namespace OpenDentalPoyntPlugin.Tests
         public static void WaitFor(Func<bool> until, string what, int milliseconds = 15000)
         {
             Assert.True(Pump(until, milliseconds), "timed out waiting for: " + what);
-        }
-
-        public static bool HasMessage(string text)
-        {
-            lock (Messages) return Messages.Contains(text);
         }
 
         public static void ResetSettings()
