@@ -115,9 +115,14 @@ namespace OpenDentalPoyntPlugin.Tests
         [InlineData("0.9.9.9", true)]
         [InlineData("1.0.1", false)]
         [InlineData("1.0.x.1", false)]
+        [InlineData(null, true)]
         public async Task IsCurrentVersionComparesWithTheServedVersion(string served, bool current)
         {
-            Serve(served);
+            // null: the server has no version file, so no latest version is known.
+            if (served != null)
+            {
+                Serve(served);
+            }
             Assert.Equal(current, await new UpdateManager().IsCurrentVersion("1.0.0.0"));
         }
 

@@ -42,7 +42,8 @@ namespace MoolahUpdatesLibrary
 
             try
             {
-                if (versionIsNewer(latestVersion, currentVersion))
+                // With no latest version known (no answer or an empty one), no newer version is offered.
+                if (latestVersion != null && versionIsNewer(latestVersion, currentVersion))
                 {
                     return false;
                 }
@@ -64,8 +65,8 @@ namespace MoolahUpdatesLibrary
 
             try
             {
-                WebClient client = new WebClient();
-                StreamReader reader = new StreamReader(client.OpenRead(getLastestVersionAddress()));
+                using WebClient client = new WebClient();
+                using StreamReader reader = new StreamReader(client.OpenRead(getLastestVersionAddress()));
                 var result = await reader.ReadToEndAsync();
 
                 if(result[result.Length - 1] == '\n')
