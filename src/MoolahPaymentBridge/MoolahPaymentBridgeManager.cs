@@ -75,9 +75,16 @@ namespace MoolahPaymentBridge
 
             var jsonPayment = JsonConvert.SerializeObject(payment);
 
-            var response = await ApiSendRequest<PaymentBridgeResponse>(GetBaseUrl(server) + URL_CANCEL_PAYMENT_COLLECTION, jsonPayment, HttpMethod.POST);
+            try
+            {
+                var response = await ApiSendRequest<PaymentBridgeResponse>(GetBaseUrl(server) + URL_CANCEL_PAYMENT_COLLECTION, jsonPayment, HttpMethod.POST);
 
-            return response;
+                return response;
+            }
+            catch (Exception e)
+            {
+                return new PaymentBridgeResponse { message = "Cancel error: " + e.Message, statusCode = "EXCEPTION" };
+            }
         }
 
         public async Task<PaymentBridgeResponse> StartPayment(MoolahPaymentBridgeServer server, int amount, string reference_id)
@@ -205,8 +212,8 @@ namespace MoolahPaymentBridge
             {
                 log.Debug("Sending request:" + url + " " + data);
 
-                var client = new HttpClient();
-                var content = new StringContent(data, Encoding.UTF8, "application/json");
+                using var client = new HttpClient();
+                using var content = new StringContent(data, Encoding.UTF8, "application/json");
 
                 switch (method)
                 {
@@ -254,10 +261,13 @@ namespace MoolahPaymentBridge
                 }
                 else
                 {
+                    // No answer at all (a network failure): the caller handles it.
                     log.Error("no result");
+                    throw;
                 }
             }
 
+            result?.Dispose();
             log.Debug("Got response: " + respData);
 
             return retVal;

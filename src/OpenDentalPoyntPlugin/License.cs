@@ -308,7 +308,14 @@ namespace OpenDentalPoyntPlugin
                     log.Error(ex.Message);
                 }
 
-                System.IO.File.Copy(logLocation + "\\moolah_payment_bridge.log", logLocation + "\\upload\\moolah_payment_bridge.log");
+                try
+                {
+                    System.IO.File.Copy(logLocation + "\\moolah_payment_bridge.log", logLocation + "\\upload\\moolah_payment_bridge.log");
+                }
+                catch (Exception ex)
+                {
+                    log.Error(ex.Message);
+                }
 
                 log.Info("Sending log files");
                 var uploadFiles = System.IO.Directory.EnumerateFiles(logLocation + "\\upload");
@@ -319,12 +326,12 @@ namespace OpenDentalPoyntPlugin
                     {
                         using (var stream = System.IO.File.Open(logFile, System.IO.FileMode.Open))
                         {
-                            WebClient client = new WebClient();
+                            using WebClient client = new WebClient();
                             var token = "UPLOAD_TOKEN_PLACEHOLDER";
                             var url = Api.host + "files" + "?token=" + token;
                             url = url + "&tags=" + license.customer + "," + license.fingerprint;
                             log.Debug("uploading to: " + Api.host + "files");
-                            System.IO.Stream rStream = client.OpenWrite(url, "POST");
+                            using System.IO.Stream rStream = client.OpenWrite(url, "POST");
                             stream.CopyTo(rStream);
                             rStream.Close();
                         }

@@ -122,9 +122,16 @@ namespace OpenDentalPoyntPlugin
             log.Debug("Scanning for servers");
 
             TimeSpan scanTime = new TimeSpan(0, 0, this.scanningSeconds);
-            IReadOnlyList<IZeroconfHost> results =
-                await ZeroconfResolver.ResolveAsync("_nsdPoyntPaymentBridge._tcp.local.",
-                scanTime);
+            IReadOnlyList<IZeroconfHost> results = new List<IZeroconfHost>();
+            try
+            {
+                results = await ZeroconfResolver.ResolveAsync("_nsdPoyntPaymentBridge._tcp.local.",
+                    scanTime);
+            }
+            catch (Exception em)
+            {
+                log.Error("Exception scanning for servers: " + em);
+            }
             var servers = new List<MoolahPaymentBridgeServer>();
 
             foreach (var host in results)
