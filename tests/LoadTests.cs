@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using OpenDental;
 using Xunit;
@@ -26,6 +27,10 @@ namespace OpenDentalPoyntPlugin.Tests
                 Assert.Same(tabs.TabPages[4], Ui.Find<Panel>(form, "panelEdgeExpress").Parent);
                 Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "Moolah", "Logs", "moolah_payment_bridge.log")));
+
+                // The plug-in's resolve handler answers for its JSON library alone.
+                FileNotFoundException missing = Assert.Throws<FileNotFoundException>(() => Assembly.Load("No.Such.Assembly"));
+                Assert.Contains("No.Such.Assembly", missing.Message);
             });
         }
 

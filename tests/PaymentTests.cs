@@ -105,13 +105,20 @@ namespace OpenDentalPoyntPlugin.Tests
         [InlineData("0", "0", true, "Total must be greater than $0.00")]
         [InlineData("12.34", "12.34", false, "Please connect to the Poynt Terminal first")]
         [InlineData("twelve", "12.34", true, "Something went wrong... Please check the logs")]
-        public void PayRefusesBeforeAskingTheTerminal(string amount, string splitTotal, bool connected, string expected)
+        [InlineData("12.34", "10.00", true, "Split totals must equal payment amount before paying with Poynt Terminal.", "textTotal")]
+        public void PayRefusesBeforeAskingTheTerminal(string amount, string splitTotal, bool connected, string expected, string splitBox = "textSplitTotal")
         {
             Ui.Run(() =>
             {
                 FormPayment form = connected ? TerminalTests.ConnectedPayment(out Plugin plugin) : Ui.OpenPayment(out plugin, checkingLicense: false);
                 Ui.Find<TextBox>(form, "textAmount").Text = amount;
-                Ui.Find<TextBox>(form, "textSplitTotal").Text = splitTotal;
+                Ui.Find<TextBox>(form, "textSplitTotal").Text = amount;
+                if (splitBox == "textTotal")
+                {
+                    // A host version whose Payment window names its split total box textTotal.
+                    form.Controls.Add(new TextBox { Name = "textTotal" });
+                }
+                Ui.Find<TextBox>(form, splitBox).Text = splitTotal;
                 // The click handler itself: without a connection the Pay button is disabled.
                 typeof(Plugin).GetMethod("butPoyntPay_Click", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(plugin, new object[] { null, EventArgs.Empty });
@@ -176,6 +183,16 @@ namespace OpenDentalPoyntPlugin.Tests
 
             Assert.True(await manager.deleteAllPayments(server));
             Assert.Null(terminal.Find("second"));
+        }
+
+        [Fact]
+        public async Task TerminalCallsReportANetworkFailureAsAnException()
+        {
+            terminal.Stop();
+            MoolahPaymentBridgeManager manager = new MoolahPaymentBridgeManager();
+            Assert.Equal("EXCEPTION", (await manager.StartPayment(server, 100, "unreached")).statusCode);
+            Assert.Equal("EXCEPTION", (await manager.checkPaymentProgress(server, "unreached")).statusCode);
+            Assert.Equal("EXCEPTION", (await manager.CancelPaymentCollection(server, "unreached")).statusCode);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -83,6 +84,7 @@ namespace OpenDentalPoyntPlugin.Tests
                 Assert.StartsWith("Open Dental can disconnect from the Poynt device", Ui.Messages.Single());
 
                 // Connect after the error opens the connection dialog; a person types the IP and connects.
+                BackgroundWorker firstPoll = Ui.Field<BackgroundWorker>(plugin, "paymentStatusBackgroundWorker");
                 terminal.Start();
                 Timer person = new Timer { Interval = 100 };
                 person.Tick += (sender, e) =>
@@ -98,6 +100,8 @@ namespace OpenDentalPoyntPlugin.Tests
                 person.Start();
                 connect.PerformClick();
                 Ui.WaitFor(() => status.Text == "Ready", "Ready again");
+                Assert.NotSame(firstPoll, Ui.Field<BackgroundWorker>(plugin, "paymentStatusBackgroundWorker"));
+                Assert.True(firstPoll.CancellationPending, "the first poll was left running");
             });
         }
 

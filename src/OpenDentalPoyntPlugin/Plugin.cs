@@ -132,8 +132,9 @@ namespace OpenDentalPoyntPlugin
                     }
                     log.Info("Starting poynt bridge plugin");
 
-                    // Every assembly that fails to resolve is answered with this Newtonsoft.Json
-                    // copy, whatever name was requested.
+                    // Newtonsoft.Json, when it fails to resolve, is answered with the plug-in's own copy.
+                    // The handler is added once however often the form opens.
+                    AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
                     AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
                     addPoyntButtons(sender, parameters);
 
@@ -150,8 +151,12 @@ namespace OpenDentalPoyntPlugin
 
         private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            // The path is relative, so it is resolved against the process's current directory.
-            return Assembly.LoadFrom("PoyntPlugin\\Newtonsoft.Json.dll");
+            if (new AssemblyName(args.Name).Name != "Newtonsoft.Json")
+            {
+                return null;
+            }
+            // The path is taken from the host program's folder, whatever the current directory.
+            return Assembly.LoadFrom(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PoyntPlugin\\Newtonsoft.Json.dll"));
         }
 
         public async void InitializePoynt()
@@ -505,10 +510,8 @@ namespace OpenDentalPoyntPlugin
         {
             try
             {
-                // This line throws when the form has no active control, and the catch reports it
-                // in a message box. Because the handler is async, the close is never held back to
-                // wait for the cancel.
-                String activeControl = ((FormPayment)sender).ActiveControl.Name;
+                // Because the handler is async, the close is never held back to wait for the cancel.
+                String activeControl = ((FormPayment)sender).ActiveControl?.Name;
                 if (pluginStatus == PLUGIN_STATE.COLLECTING_PAYMENT)
                 {
                     await manager.CancelPaymentCollection(GetCurrentServer(), referenceId);
@@ -848,8 +851,8 @@ namespace OpenDentalPoyntPlugin
             serverStatus = await manager.ServerAvailable(currentServer);
             if (serverStatus != null)
             {
-                // Each successful connect starts another worker. Earlier workers are not cancelled
-                // here.
+                // Each successful connect starts a new worker; startMoolahStatusPoll cancels the
+                // earlier one.
                 startMoolahStatusPoll();
                 pluginStatus = PLUGIN_STATE.CONNECTED;
             }
@@ -897,10 +900,8 @@ namespace OpenDentalPoyntPlugin
                     Control[] textTotalCtrl = mPaymentForm.Controls.Find("textTotal", true);
                     if (textTotalCtrl.Length > 0)
                     {
-                        // When textTotal exists, its text goes into totalAmount and splitAmount
-                        // stays "0". The split check below then sees a zero split, logs it and
-                        // lets the payment go ahead.
-                        totalAmount = textTotalCtrl[0].Text;
+                        // When textTotal exists, its text is the split total compared below.
+                        splitAmount = textTotalCtrl[0].Text;
                         found_text_total = true;
                     }
                     else
@@ -925,8 +926,7 @@ namespace OpenDentalPoyntPlugin
                         decimal splitDecimalAmount = Decimal.Parse(splitAmount);
                         Decimal splitAmountInCents = splitDecimalAmount * 100;
                         finalSplitAmount = (int)splitAmountInCents;
-                        // A zero split is only logged, not rejected. This path is also taken
-                        // whenever textTotal was found, because splitAmount was never set.
+                        // A zero split is only logged, not rejected.
                         if (finalSplitAmount == 0)
                         {
                             log.Error("Split amount was zero " + finalSplitAmount);
@@ -999,6 +999,7 @@ namespace OpenDentalPoyntPlugin
         private void startMoolahStatusPoll()
         {
             log.Debug("starting moolah status poll");
+            paymentStatusBackgroundWorker?.CancelAsync();
             paymentStatusBackgroundWorker = new BackgroundWorker();
             paymentStatusBackgroundWorker.WorkerSupportsCancellation = true;
             paymentStatusBackgroundWorker.DoWork += paymentStatusBackgroundWorker_DoWork;
