@@ -28,7 +28,7 @@ namespace MoolahUpdatesLibrary
             return "http://updates.example/";
         }
 
-        public string getLastestVersionAddress() {
+        public string getLatestVersionAddress() {
             return getUpdateHost() + "opendentallatestversion";
         }
 
@@ -61,12 +61,12 @@ namespace MoolahUpdatesLibrary
 
         public async Task<string> GetLatestVersion()
         {
-            log.Debug("Getting latest version from: " + getLastestVersionAddress());
+            log.Debug("Getting latest version from: " + getLatestVersionAddress());
 
             try
             {
                 using WebClient client = new WebClient();
-                using StreamReader reader = new StreamReader(client.OpenRead(getLastestVersionAddress()));
+                using StreamReader reader = new StreamReader(client.OpenRead(getLatestVersionAddress()));
                 var result = await reader.ReadToEndAsync();
 
                 if(result[result.Length - 1] == '\n')
