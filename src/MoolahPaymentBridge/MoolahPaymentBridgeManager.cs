@@ -70,7 +70,7 @@ namespace MoolahPaymentBridge
 
         public async Task<PaymentBridgeResponse> CancelPaymentCollection(MoolahPaymentBridgeServer server, string reference_id)
         {
-            global::OpenDentalPoyntPlugin.MoolahPaymentBridge.objects.MoolahPayment payment = new MoolahPayment();
+            MoolahPayment payment = new MoolahPayment();
             payment.reference_id = reference_id;
 
             var jsonPayment = JsonConvert.SerializeObject(payment);
@@ -93,7 +93,7 @@ namespace MoolahPaymentBridge
 
             try
             {
-                global::OpenDentalPoyntPlugin.MoolahPaymentBridge.objects.MoolahPayment payment = new MoolahPayment();
+                MoolahPayment payment = new MoolahPayment();
                 payment.reference_id = reference_id;
                 payment.amount = amount;
 
@@ -117,7 +117,7 @@ namespace MoolahPaymentBridge
 
             try
             {
-                global::OpenDentalPoyntPlugin.MoolahPaymentBridge.objects.MoolahPayment payment = new MoolahPayment();
+                MoolahPayment payment = new MoolahPayment();
                 payment.reference_id = reference_id;
 
                 var jsonPayment = JsonConvert.SerializeObject(payment);
@@ -136,7 +136,7 @@ namespace MoolahPaymentBridge
 
         public async Task<bool> deletePayment(MoolahPaymentBridgeServer server, string reference_id)
         {
-            global::OpenDentalPoyntPlugin.MoolahPaymentBridge.objects.MoolahPayment payment = new MoolahPayment();
+            MoolahPayment payment = new MoolahPayment();
             payment.reference_id = reference_id;
 
             var jsonPayment = JsonConvert.SerializeObject(payment);
@@ -177,7 +177,7 @@ namespace MoolahPaymentBridge
             try
             {
                 WebClient client = new WebClient();
-                var url = GetBaseUrl(server) + "/get_log_file?log_file_id=" + id.ToString();
+                var url = GetBaseUrl(server) + URL_GET_LOG_FILE + "?log_file_id=" + id.ToString();
                 String logLocation = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Moolah\\Logs\\upload\\" + id.ToString() + ".log";
                 log.Debug("attempting download of " + id.ToString() + ".log to " + logLocation + " via url " + url);
                 client.DownloadFile(new Uri(url), logLocation);
