@@ -230,7 +230,7 @@ namespace OpenDentalPoyntPlugin
 
         private void txtIPAddress_TextChanged(object sender, EventArgs e)
         {
-            String text = this.txtIPAddress.Text.ToString();
+            String text = this.txtIPAddress.Text;
             if (text == null)
             {
                 text = "";
