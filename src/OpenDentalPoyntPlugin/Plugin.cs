@@ -102,7 +102,6 @@ namespace OpenDentalPoyntPlugin
             switch (hookName)
             {
                 case "FormPayment.butOK_Click_end":
-                    Payment payment = (Payment)parameters[0];
                     log.Debug("ending payment");
                     return true;
                 case "FormPayment.Load_end":
@@ -420,12 +419,12 @@ namespace OpenDentalPoyntPlugin
             payConnectTab.Controls.Add(panelXcharge);
             panelXcharge.Location = new Point(10, 17);
 
-            Control xchargeButtonCtrl = mPaymentForm.Controls.Find("butPayConnect", true)[0];
-            mPaymentForm.Controls.Remove(xchargeButtonCtrl);
-            payConnectTab.Controls.Add(xchargeButtonCtrl);
-            xchargeButtonCtrl.Location = new Point(100, 18);
+            Control payConnectButtonCtrl = mPaymentForm.Controls.Find("butPayConnect", true)[0];
+            mPaymentForm.Controls.Remove(payConnectButtonCtrl);
+            payConnectTab.Controls.Add(payConnectButtonCtrl);
+            payConnectButtonCtrl.Location = new Point(100, 18);
             // Adding a control a second time to the same collection does not duplicate it.
-            payConnectTab.Controls.Add(xchargeButtonCtrl);
+            payConnectTab.Controls.Add(payConnectButtonCtrl);
 
             Control payConnectCardsLabelCtrl = mPaymentForm.Controls.Find("labelCreditCards", true)[0];
             mPaymentForm.Controls.Remove(payConnectCardsLabelCtrl);
@@ -511,7 +510,6 @@ namespace OpenDentalPoyntPlugin
             try
             {
                 // Because the handler is async, the close is never held back to wait for the cancel.
-                String activeControl = ((FormPayment)sender).ActiveControl?.Name;
                 if (pluginStatus == PLUGIN_STATE.COLLECTING_PAYMENT)
                 {
                     await manager.CancelPaymentCollection(GetCurrentServer(), referenceId);
@@ -634,9 +632,8 @@ namespace OpenDentalPoyntPlugin
                 // up click handlers.
                 labelPoyntStatus.LinkClicked -= labelPoyntStatus_LinkClicked;
                 
-				// The colour is picked by keywords in the text. The ERROR state's text also
-				// contains "not connected"? No: "Connection lost" matches none of the first group,
-				// so it falls through to the branch that makes it a link.
+				// The colour is picked by keywords in the text. The ERROR state's "Connection lost"
+				// matches none of the first group, so it reaches the branch that makes it a link.
 				if(connectionStatus.ToLower().Contains("error") || connectionStatus.ToLower().Contains("currently") || connectionStatus.ToLower().Contains("timed") || connectionStatus.ToLower().Contains("not connected") || connectionStatus.ToLower().Contains("cancelled"))
                 {
                     labelPoyntStatus.ForeColor = System.Drawing.Color.Red;
@@ -671,9 +668,7 @@ namespace OpenDentalPoyntPlugin
                 labelPoyntStatus.LinkVisited = true;
                 string msgTitle = "Connection Lost";
                 string msgTxt = "Open Dental can disconnect from the Poynt device for the following reasons: The Poynt device is powered off, the PC or Poynt device have lost their internet connection, or the IP address of the Poynt device has changed. Frequent disconnects or unstable connections are commonly related to a congested network or weak Wifi signal. If this problem persists, please contact Moolah support at 800-555-0100 x100.";
-                MessageBoxButtons buttons = MessageBoxButtons.OK;
-                MessageBoxIcon i = MessageBoxIcon.Exclamation;
-                ODMessageBox.Show(msgTxt, msgTitle, buttons, i);
+                ODMessageBox.Show(msgTxt, msgTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 
             }
             catch (Exception ex)
@@ -964,7 +959,7 @@ namespace OpenDentalPoyntPlugin
             }
         }
 
-        private async void SendMoolahBridgePayment(int finalSplitAmount)
+        private async void SendMoolahBridgePayment(int amount)
         {
             // The reference id is the current tick count as text. It is kept only once the bridge
             // accepts the payment, and each poll matches the payment's reference_id against it.
@@ -973,7 +968,7 @@ namespace OpenDentalPoyntPlugin
             log.Debug("server Status: " + serverStatus);
             if (serverStatus != null)
             {
-                PaymentBridgeResponse result = await manager.StartPayment(GetCurrentServer(), finalSplitAmount, tmpRefId);
+                PaymentBridgeResponse result = await manager.StartPayment(GetCurrentServer(), amount, tmpRefId);
                 // Only a SUCCESS reply moves the state to COLLECTING_PAYMENT. A reply containing
                 // BUSY sets BRIDGE_BUSY. A null or other reply leaves the state unchanged.
                 if (result != null && result.statusCode.Equals("SUCCESS") && !result.statusCode.Contains("BUSY"))
@@ -1278,7 +1273,7 @@ namespace OpenDentalPoyntPlugin
             return status;
         }
 
-        private void selectPayType(string v)
+        private void selectPayType(string payType)
         {
             // The index is compared against listPayType.Items.Count before the null checks inside
             // the loop. The loop stops at the first item that shows no text.
@@ -1288,7 +1283,7 @@ namespace OpenDentalPoyntPlugin
                 {
                     // Matches on the trimmed, lower-cased text shown in the list. Every row that
                     // matches gets selected.
-                    if (listPayType.Items.GetTextShowingAt(i).ToLower().Trim().Equals(v))
+                    if (listPayType.Items.GetTextShowingAt(i).ToLower().Trim().Equals(payType))
                     {
                         listPayType.SetSelected(i, true);
                     }
